@@ -1,0 +1,22 @@
+using Microsoft.Extensions.DependencyInjection;
+using wsShared.Filters;
+
+namespace wsShared.Extensions
+{
+    public static class GeoTrackAuthExtensions
+    {
+        /// <summary>
+        /// Registers the auth filter globally, so every MVC action is checked unless it allows
+        /// anonymous access.
+        /// </summary>
+        public static IServiceCollection AddGeoTrackAuth(this IServiceCollection services)
+        {
+            services.Configure<Microsoft.AspNetCore.Mvc.MvcOptions>(options =>
+            {
+                options.Filters.Add<GeoTrackAuthFilter>();
+            });
+
+            return services;
+        }
+    }
+}
