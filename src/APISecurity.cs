@@ -532,13 +532,13 @@ namespace wsShared
 
             /// <summary>
             /// Like InsertFacilityAPIKey, this reports success when the command could not be
-            /// initialized. The start message is logged under the InsertFacilityAPIKey method name.
+            /// initialized.
             /// </summary>
             public bool InsertSecurityToken(string FacIdentifier, DateTime IssueDt, DateTime ExpirationDt, string SecurityToken, string UserName, string GAPIKey, int MaxAPIRequestLimit)
             {
                 try
                 {
-                    LogMessage("GEOAPISecurity", "InsertFacilityAPIKey", $"INSERTING NEW SECURITY TOKEN: " + FacIdentifier,0, "");
+                    LogMessage("GEOAPISecurity", "InsertSecurityToken", $"INSERTING NEW SECURITY TOKEN: " + FacIdentifier,0, "");
                     if (_db.InitializeCommand("spInsertSecurityToken", 0))
                     {
                         _db._sqlCommand.Parameters.AddWithValue("@FacIdentifier", FacIdentifier);
@@ -562,18 +562,27 @@ namespace wsShared
             }
 
             /// <summary>
-            /// Always returns true. Tokens already cached by ValidateAPISessionToken stay valid
-            /// until their 30-minute entries expire.
+            /// Marks the token invalid in the database through spInValidateSecurityToken. Tokens
+            /// already cached by ValidateAPISessionToken stay valid until their 30-minute entries
+            /// expire, while the database no longer confirms them.
             /// </summary>
             public bool InValidateSecurityToken(string SecurityToken)
             {
                 try
                 {
-                    
+                    LogMessage("GEOAPISecurity", "InValidateSecurityToken", $"INVALIDATING SECURITY TOKEN", 0, "");
+                    if (_db.InitializeCommand("spInValidateSecurityToken", 0))
+                    {
+                        _db._sqlCommand.Parameters.AddWithValue("@SecurityToken", SecurityToken);
+                        _db._sqlCommand.ExecuteNonQuery();
+                        _db._sqlCommand.Cancel();
+                        _db._sqlCommand = null;
+                    }
                     return true;
                 }
                 catch (Exception ex)
                 {
+                    LogMessage("GEOAPISecurity", "InValidateSecurityToken", ex.Message, 1, "");
                     return false;
                 }
             }
