@@ -7,7 +7,4 @@ var settings = new ConfigurationBuilder().AddEnvironmentVariables("SECURITYSERVE
 var db = SecurityDatabase.Load(Path.Combine(AppContext.BaseDirectory, "seed.json"));
 await using var host = await SecurityServerHost.StartAsync(db, settings.GetValue("TdsPort", 14330), settings.GetValue("TokenPort", 5090));
 Console.WriteLine($"SQL Server stand-in on 127.0.0.1,{host.TdsPort}; token service on {host.TokenUrl}");
-
-var stop = new TaskCompletionSource();
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
-await stop.Task;
+await host.WaitForShutdownAsync();

@@ -4,6 +4,7 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
 
 namespace SecurityServer;
 
@@ -41,6 +42,9 @@ public sealed class SecurityServerHost : IAsyncDisposable
         await tokenService.StartAsync();
         return new SecurityServerHost(new TdsServer(db, tdsPort), tokenService);
     }
+
+    /// <summary>Completes on Ctrl+C or SIGTERM.</summary>
+    public Task WaitForShutdownAsync() => _tokenService.WaitForShutdownAsync();
 
     public async ValueTask DisposeAsync()
     {
