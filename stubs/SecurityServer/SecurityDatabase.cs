@@ -42,11 +42,11 @@ public sealed class SecurityDatabase
 
     /// <summary>The rule of spValidateAPISessionToken: stored for that facility and user, not expired, not invalidated.</summary>
     public bool IsTokenLive(string? facIdentifier, string? userName, string? securityToken) =>
-        Rows("SecurityTokens").Any(r => Equals(r["FacIdentifier"], facIdentifier) && Equals(r["UserName"], userName)
-            && Equals(r["SecurityToken"], securityToken) && Live(r));
+        Rows("SecurityTokens").Any(r => IsLive(r, facIdentifier, userName, securityToken));
 
-    private static bool Live(Dictionary<string, object?> token) =>
-        DateTime.Now <= Date(token["ExpirationDt"]) && !token.ContainsKey("Invalidated");
+    private static bool IsLive(Dictionary<string, object?> token, object? facIdentifier, object? userName, object? securityToken) =>
+        Equals(token["FacIdentifier"], facIdentifier) && Equals(token["UserName"], userName) && Equals(token["SecurityToken"], securityToken)
+        && DateTime.Now <= Date(token["ExpirationDt"]) && !token.ContainsKey("Invalidated");
 
     /// <summary>Runs one stored procedure; null when there is no such procedure.</summary>
     public ProcedureResult? Call(string procedure, Dictionary<string, object?> p)
@@ -61,7 +61,7 @@ public sealed class SecurityDatabase
                 r => Same(r, "GAPIKey", "FacIdentifier") && Date(r["IssueDt"]) <= DateTime.Now && DateTime.Now <= Date(r["ExpirationDt"])),
             "spInsertSecurityToken" => Store("SecurityTokens", p),
             "spValidateAPISessionToken" => Select("SecurityTokens", new[] { "FacIdentifier", "UserName", "SecurityToken" },
-                r => Same(r, "FacIdentifier", "UserName", "SecurityToken") && Live(r)),
+                r => IsLive(r, Get("FacIdentifier"), Get("UserName"), Get("SecurityToken"))),
             "spInValidateSecurityToken" => Invalidate(Get("SecurityToken")),
             "spGetDatabaseInformation" => Select("FacilityDatabases", new[] { "Server", "DatabaseName", "User", "Password", "Type" },
                 r => Same(r, "FacIdentifier")),
