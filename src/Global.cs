@@ -17,7 +17,7 @@ namespace wsShared
             // or an equals sign changes the meaning of the string. Defaults give a pool of 5 to
             // 100 connections, a 30 second connect timeout and a 300 second lifetime.
             return $"Server={server};Database={database};User Id={userId};Password={password};" +
-                $"TrustServerCertificate=True;" +
+                $"TrustServerCertificate=False;" +
                 $"Pooling=true;Min Pool Size={minPoolSize};Max Pool Size={maxPoolSize};" +
                 $"Connection Timeout={connectionTimeout};Connection Lifetime={connectionLifetime};";
         }

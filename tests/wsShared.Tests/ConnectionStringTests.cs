@@ -1,3 +1,4 @@
+using Microsoft.Data.SqlClient;
 using wsShared;
 using Xunit;
 
@@ -39,6 +40,7 @@ public class ConnectionStringTests : IDisposable
             Global.BuildSecurityDBConnectionString("fallback"));
         Assert.Contains("Min Pool Size=2;Max Pool Size=100;Connection Timeout=7;Connection Lifetime=300;",
             Global.BuildSecurityDBConnectionString("fallback"));
+        Assert.False(new SqlConnectionStringBuilder(Global.BuildSecurityDBConnectionString("fallback")).TrustServerCertificate);
     }
 
     [Fact]
