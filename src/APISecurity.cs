@@ -151,7 +151,7 @@ namespace wsShared
             }
             /// <summary>
             /// As in Global, a null connection causes an exception that is caught and reported as
-            /// open (true).
+            /// not open (false).
             /// </summary>
             public bool IsOpen()
             {
@@ -165,7 +165,7 @@ namespace wsShared
                 }
                 catch (Exception ex)
                 {
-                    return true;
+                    return false;
                 }
             }
         }
@@ -649,9 +649,8 @@ namespace wsShared
                     }
                     if (_db.InitializeCommand("spGetDatabaseInformation", 0))
                     {
-                        SqlDataReader sqlDataReader;
                         _db._sqlCommand.Parameters.AddWithValue("FacIdentifier", FacIdentifier);
-                        sqlDataReader = _db._sqlCommand.ExecuteReader();
+                        using SqlDataReader sqlDataReader = _db._sqlCommand.ExecuteReader();
                         if (sqlDataReader.HasRows)
                         {
                             sqlDataReader.Read();

@@ -169,8 +169,8 @@ namespace wsShared
                 }
             }
             /// <summary>
-            /// Any exception, including a null connection, is reported as open (true). Callers
-            /// cannot tell "never opened" from "open" by this result.
+            /// A null connection, before Open, causes an exception that is caught and reported as
+            /// not open (false).
             /// </summary>
             public bool IsOpen()
             {
@@ -184,7 +184,7 @@ namespace wsShared
                 }
                 catch (Exception ex)
                 {
-                    return true;
+                    return false;
                 }
             }
         }
@@ -269,9 +269,8 @@ namespace wsShared
                     // without any log entry.
                     if (_db.InitializeCommand("spGetDatabaseInformation", 0))
                     {
-                        SqlDataReader sqlDataReader;
                         _db._sqlCommand.Parameters.AddWithValue("FacIdentifier", FacIdentifier);
-                        sqlDataReader = _db._sqlCommand.ExecuteReader();
+                        using SqlDataReader sqlDataReader = _db._sqlCommand.ExecuteReader();
                         if (sqlDataReader.HasRows)
                         {
                             sqlDataReader.Read();

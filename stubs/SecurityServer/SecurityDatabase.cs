@@ -101,5 +101,5 @@ public sealed class SecurityDatabase
 
     private static DateTime Date(object? value) => Convert.ToDateTime(value, CultureInfo.InvariantCulture);
 
-    private static string? Text(object? value) => Convert.ToString(value, CultureInfo.InvariantCulture);
+    private static string? Text(object? value) => value == null ? null : Convert.ToString(value, CultureInfo.InvariantCulture);
 }

@@ -65,6 +65,8 @@ public class SecurityDatabaseTests : IClassFixture<SecurityServerFixture>, IDisp
     public void FacilityDBConfiguration_IsReadThroughBothLayers()
     {
         var global = new Global.GEODatabase(_server.ConnectionString);
+        Assert.False(global.IsOpen());
+        Assert.False(new APISecurity.GEODatabase().IsOpen());
         Assert.True(global.Open());
         System.Runtime.Caching.MemoryCache.Default.Remove("FacilityDBConfig_FAC001");
         var fromGlobal = new Global.GEOApplicationLayer(global).GetFacilityDBConfiguration("FAC001", "tester");
@@ -79,6 +81,13 @@ public class SecurityDatabaseTests : IClassFixture<SecurityServerFixture>, IDisp
         }
         Assert.Null(new Global.GEOApplicationLayer(global).GetFacilityDBConfiguration("NOFAC1", "tester"));
         Assert.Null(Security().GetFacilityDBConfiguration("NOFAC1", "tester"));
+
+        // A NULL column fails the read; the reader must not stay open and block the error log.
+        _server.Db.Insert("FacilityDatabases", new Dictionary<string, object?> { ["FacIdentifier"] = "FAC009", ["Server"] = "db9" });
+        Assert.Null(new Global.GEOApplicationLayer(global).GetFacilityDBConfiguration("FAC009", "tester"));
+        Assert.Null(Security().GetFacilityDBConfiguration("FAC009", "tester"));
+        Assert.Equal(new object[] { "GEOShared", "GEOAPISecurity" },
+            _server.Db.Rows("Logs").Where(r => Equals(r["Method"], "GetFacilityDBConfiguration")).Select(r => r["Source"]));
         global.Close();
     }
 
