@@ -452,8 +452,8 @@ namespace wsShared
                     Request.UserName = UserName;
 
                     var Content = JsonConvert.SerializeObject(Request);
-                    // A new HttpClient is created on each call and never disposed.
-                    var HttpClient = new HttpClient();
+                    // A new HttpClient is created on each call and disposed when the call ends.
+                    using var HttpClient = new HttpClient();
                     HttpClient.BaseAddress = new Uri(AuthUrl);
                     // The token travels in the G-Security-Token header. The body carries only the
                     // action, facility and user.
@@ -461,7 +461,7 @@ namespace wsShared
                     HttpContent HContent = new StringContent(Content, System.Text.Encoding.UTF8, "application/json");
                     // Posts to the full AuthUrl. Because it is absolute, it overrides the
                     // BaseAddress set above.
-                    var Response = await HttpClient.PostAsync(AuthUrl, HContent);
+                    using var Response = await HttpClient.PostAsync(AuthUrl, HContent);
                     string? sResponse = null;
                     if (Response.IsSuccessStatusCode)
                     {

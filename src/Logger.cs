@@ -156,7 +156,7 @@ namespace wsShared
             }
             catch (Exception e)
             {
-                return true;
+                return false;
             }
         }
 
@@ -184,7 +184,7 @@ namespace wsShared
             }
             catch (Exception e)
             {
-                return true;
+                return false;
             }
         }
     }
