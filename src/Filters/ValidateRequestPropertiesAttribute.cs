@@ -13,9 +13,9 @@ namespace wsShared.Filters
         public override void OnActionExecuting(ActionExecutingContext context)
         {
             // Check if a BaseRequest argument is present
-            var hasCustomArgument = context.ActionArguments.Values.FirstOrDefault(v => v is BaseRequest);
+            var baseRequestArgument = context.ActionArguments.Values.FirstOrDefault(v => v is BaseRequest);
 
-            if (hasCustomArgument is null)
+            if (baseRequestArgument is null)
             {
                 base.OnActionExecuting(context);
                 return;

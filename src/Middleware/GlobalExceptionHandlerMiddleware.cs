@@ -152,9 +152,9 @@ namespace wsShared.Middleware
                         }
                         
                         // Check if there's a camel-cased userName property at root level
-                        if (jsonDocument.RootElement.TryGetProperty("userName", out var userNameCaseInsens))
+                        if (jsonDocument.RootElement.TryGetProperty("userName", out var camelCaseUserNameElement))
                         {
-                            return userNameCaseInsens.GetString() ?? "Unknown";
+                            return camelCaseUserNameElement.GetString() ?? "Unknown";
                         }
                     }
                 }
