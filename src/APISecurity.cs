@@ -254,7 +254,7 @@ namespace wsShared
                 try
                 {
                     bool ReturnValue = false;
-                    LogMessage("GEOAPISecurity", "ValidateAPIKey", $"VALIDATE API KEY FOR FACILITY: " + FacIdentifier,0, "");
+                    LogMessage("GEOAPISecurity", "ValidateAPIKey", $"VALIDATE API KEY FOR FACILITY: " + FacIdentifier,(int)Logger.LogLevel.Fatal, "");
                     if (_db.InitializeCommand("spValidateAPIKey", 0))
                     {
                         _db._sqlCommand.Parameters.AddWithValue("@GAPIKey", GAPIKey);
@@ -281,7 +281,7 @@ namespace wsShared
                 }
                 catch (Exception ex)
                 {
-                    LogMessage("GEOAPISecurity", "ValidateAPIKey", ex.Message,1, "");
+                    LogMessage("GEOAPISecurity", "ValidateAPIKey", ex.Message,(int)Logger.LogLevel.Error, "");
                     return false;
                 }
             }
@@ -329,12 +329,12 @@ namespace wsShared
                     }catch(Exception ex)
                     {
                         //Just loose the cache
-                        LogMessage("GEOAPISecurity", "ValidateAPISessionToken", ex.Message, 1, "");
+                        LogMessage("GEOAPISecurity", "ValidateAPISessionToken", ex.Message, (int)Logger.LogLevel.Error, "");
                     }
 
                     // Reached on a cache miss, on a token mismatch, or when the cache itself
                     // throws. A cache failure never rejects a token on its own.
-                    LogMessage("GEOAPISecurity", "ValidateAPISessionToken", $"VALIDATE SECURITY TOKEN FOR FACILITY: " + FacIdentifier,0, "");
+                    LogMessage("GEOAPISecurity", "ValidateAPISessionToken", $"VALIDATE SECURITY TOKEN FOR FACILITY: " + FacIdentifier,(int)Logger.LogLevel.Fatal, "");
                     if (_db.InitializeCommand("spValidateAPISessionToken", 0))
                     {
                         _db._sqlCommand.Parameters.AddWithValue("@FacIdentifier", FacIdentifier);
@@ -363,7 +363,7 @@ namespace wsShared
                 }
                 catch (Exception ex)
                 {
-                    LogMessage("GEOAPISecurity", "ValidateAPISessionToken", ex.Message, 1, "");
+                    LogMessage("GEOAPISecurity", "ValidateAPISessionToken", ex.Message, (int)Logger.LogLevel.Error, "");
                     return false;
                 }
             }
@@ -396,10 +396,10 @@ namespace wsShared
                     catch (Exception ex)
                     {
                         // Just lose the cache
-                        LogMessage("GEOAPISecurity", "ValidateAPISessionToken", ex.Message, 1, "");
+                        LogMessage("GEOAPISecurity", "ValidateAPISessionToken", ex.Message, (int)Logger.LogLevel.Error, "");
                     }
                     // End of cache
-                    LogMessage("GEOAPISecurity", "ValidateAPISessionToken", $"VALIDATE SECURITY TOKEN FOR FACILITY: " + FacIdentifier, 0, "");
+                    LogMessage("GEOAPISecurity", "ValidateAPISessionToken", $"VALIDATE SECURITY TOKEN FOR FACILITY: " + FacIdentifier, (int)Logger.LogLevel.Fatal, "");
                     
                     if (_db.InitializeCommand("spValidateAPISessionToken", 0))
                     {
@@ -429,7 +429,7 @@ namespace wsShared
                 }
                 catch (Exception ex)
                 {
-                    LogMessage("GEOAPISecurity", "ValidateAPISessionToken", ex.Message, 1, "");
+                    LogMessage("GEOAPISecurity", "ValidateAPISessionToken", ex.Message, (int)Logger.LogLevel.Error, "");
                     return false;
                 }
             }
@@ -494,7 +494,7 @@ namespace wsShared
                 }
                 catch (Exception ex)
                 {
-                    LogMessage("GEOAPISecurity", "ValidateSecurityToken", ex.Message, 1,"");
+                    LogMessage("GEOAPISecurity", "ValidateSecurityToken", ex.Message, (int)Logger.LogLevel.Error,"");
                     return false;
                 }
             }
@@ -507,7 +507,7 @@ namespace wsShared
             {
                 try
                 {
-                    LogMessage("GEOAPISecurity", "InsertFacilityAPIKey", $"INSERTING NEW KEY FOR FACILITY: " + FacIdentifier,0, "");
+                    LogMessage("GEOAPISecurity", "InsertFacilityAPIKey", $"INSERTING NEW KEY FOR FACILITY: " + FacIdentifier,(int)Logger.LogLevel.Fatal, "");
                     if (_db.InitializeCommand("spInsertFacilityAPIKey", 0))
                     {
                         _db._sqlCommand.Parameters.AddWithValue("@FacIdentifier", FacIdentifier);
@@ -525,7 +525,7 @@ namespace wsShared
                 }
                 catch (Exception e)
                 {
-                    LogMessage("GEOAPISecurity", "InsertFacilityAPIKey", e.Message, 1,"");
+                    LogMessage("GEOAPISecurity", "InsertFacilityAPIKey", e.Message, (int)Logger.LogLevel.Error,"");
                     return false;
                 }
             }
@@ -538,7 +538,7 @@ namespace wsShared
             {
                 try
                 {
-                    LogMessage("GEOAPISecurity", "InsertSecurityToken", $"INSERTING NEW SECURITY TOKEN: " + FacIdentifier,0, "");
+                    LogMessage("GEOAPISecurity", "InsertSecurityToken", $"INSERTING NEW SECURITY TOKEN: " + FacIdentifier,(int)Logger.LogLevel.Fatal, "");
                     if (_db.InitializeCommand("spInsertSecurityToken", 0))
                     {
                         _db._sqlCommand.Parameters.AddWithValue("@FacIdentifier", FacIdentifier);
@@ -556,7 +556,7 @@ namespace wsShared
                 }
                 catch (Exception ex)
                 {
-                    LogMessage("GEOAPISecurity", "InsertSecurityToken", ex.Message, 1,"");
+                    LogMessage("GEOAPISecurity", "InsertSecurityToken", ex.Message, (int)Logger.LogLevel.Error,"");
                     return false;
                 }
             }
@@ -570,7 +570,7 @@ namespace wsShared
             {
                 try
                 {
-                    LogMessage("GEOAPISecurity", "InValidateSecurityToken", $"INVALIDATING SECURITY TOKEN", 0, "");
+                    LogMessage("GEOAPISecurity", "InValidateSecurityToken", $"INVALIDATING SECURITY TOKEN", (int)Logger.LogLevel.Fatal, "");
                     if (_db.InitializeCommand("spInValidateSecurityToken", 0))
                     {
                         _db._sqlCommand.Parameters.AddWithValue("@SecurityToken", SecurityToken);
@@ -582,7 +582,7 @@ namespace wsShared
                 }
                 catch (Exception ex)
                 {
-                    LogMessage("GEOAPISecurity", "InValidateSecurityToken", ex.Message, 1, "");
+                    LogMessage("GEOAPISecurity", "InValidateSecurityToken", ex.Message, (int)Logger.LogLevel.Error, "");
                     return false;
                 }
             }
@@ -675,7 +675,7 @@ namespace wsShared
                 }
                 catch (Exception ex)
                 {
-                    LogMessage("GEOAPISecurity", "GetFacilityDBConfiguration", ex.Message, 1, UserName);
+                    LogMessage("GEOAPISecurity", "GetFacilityDBConfiguration", ex.Message, (int)Logger.LogLevel.Error, UserName);
                     return null;
                 }
             }

@@ -296,7 +296,7 @@ namespace wsShared
                 }
                 catch (Exception ex)
                 {
-                    LogMessage("GEOShared", "GetFacilityDBConfiguration", ex.Message, 1, UserName);
+                    LogMessage("GEOShared", "GetFacilityDBConfiguration", ex.Message, (int)Logger.LogLevel.Error, UserName);
                     return null;
                 }
             }
@@ -327,7 +327,7 @@ namespace wsShared
                 }
                 catch (Exception ex)
                 {
-                    LogMessage("GEOShared", "GetSubjectFacialSignature", ex.Message, 1, UserName);
+                    LogMessage("GEOShared", "GetSubjectFacialSignature", ex.Message, (int)Logger.LogLevel.Error, UserName);
                     return null;
                 }
             }

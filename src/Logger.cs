@@ -22,10 +22,10 @@ namespace wsShared
         }
         public LogLevel Level { get; set; }
         /// <summary>
-        /// Default threshold for loggers built without an explicit level; 5 admits every level up
-        /// to Verbose.
+        /// Default threshold for loggers built without an explicit level; Verbose admits every
+        /// level.
         /// </summary>
-        public static int GlobalLogLevel { get; set; } = 5;
+        public static int GlobalLogLevel { get; set; } = (int)LogLevel.Verbose;
         public int CurrentLogLevel { get; set; }
         public SqlConnection DBConnection { get; set; }
         public SqlCommand _sqlCommand { get; set; }

@@ -107,7 +107,7 @@ public class SecurityDatabaseTests : IClassFixture<SecurityServerFixture>, IDisp
     {
         using var connection = new SqlConnection(_server.ConnectionString);
         connection.Open();
-        var logger = new Logger(2, connection);
+        var logger = new Logger((int)Logger.LogLevel.Warning, connection);
 
         logger.LogMessage("LoggerTest", "Error", "stored", (int)Logger.LogLevel.Error, "logger.user");
         logger.LogMessage("LoggerTest", "Debug", "dropped", (int)Logger.LogLevel.Debug, "logger.user");
